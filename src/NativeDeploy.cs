@@ -62,7 +62,7 @@ public class NativeDeploy {
  /// The owned tab is the single newKey TabN directly under the context whose RefName was set to
  /// Caption; zero or several matches stop rather than guess.
  /// </summary>
- static string OwnedTab(XDocument j,string parent){var tabs=j.Root.Elements("newKey").Select(e=>(string)e.Attribute("path")).Where(p=>p.StartsWith(parent+@"\Tab",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch(p.Substring(parent.Length+1),@"^Tab\d+$")).ToArray();
+ static string OwnedTab(XDocument j,string parent){var tabs=j.Root.Elements("newKey").Select(e=>(string)e.Attribute("path")).Where(p=>p.StartsWith(parent+@"\Tab",StringComparison.OrdinalIgnoreCase)&&Regex.IsMatch(p.Substring(parent.Length+1),@"^Tab\d+$",RegexOptions.IgnoreCase)).ToArray();
   if(tabs.Length!=1||!j.Root.Elements("change").Any(e=>(string)e.Attribute("path")==tabs[0]&&(string)e.Attribute("name")=="RefName"&&e.Element("after").Value==Caption))throw new Exception("无法唯一确认原部署选项卡，请先检查备份。");return tabs[0];}
  static bool InTab(string path,string tab){return string.Equals(path,tab,StringComparison.OrdinalIgnoreCase)||path.StartsWith(tab+@"\",StringComparison.OrdinalIgnoreCase);}
  static bool ReconcileTabs(XDocument journal,string root){var contexts=new[]{"PartContext","AssyContext","DrwContext"};bool changed=false;
@@ -74,7 +74,7 @@ public class NativeDeploy {
    Func<string,bool> matches=tab=>records.All(e=>Matches(tab+((string)e.Attribute("path")).Substring(oldTab.Length),(string)e.Attribute("name"),e.Element("after")));
    // Tab still where it was recorded; nothing to relocate for this context.
    if(matches(oldTab))continue;
-   var candidates=Children(parent).Where(n=>Regex.IsMatch(n,@"^Tab\d+$")).Select(n=>parent+@"\"+n).Where(matches).ToArray();
+   var candidates=Children(parent).Where(n=>Regex.IsMatch(n,@"^Tab\d+$",RegexOptions.IgnoreCase)).Select(n=>parent+@"\"+n).Where(matches).ToArray();
    if(candidates.Length!=1)throw new Exception(context+" 原选项卡位置已改变，但完整匹配候选为 "+candidates.Length+" 个。按钮可能被编辑或存在重复，已停止；不会按名称猜测。"); string newTab=candidates[0];
    // originalPath is set only on the first relocation, so repeated moves keep the path first
    // written.
@@ -139,12 +139,12 @@ public class NativeDeploy {
    foreach(string context in new[]{"PartContext","AssyContext","DrwContext"}){
     string parent=root+@"\User Interface\CommandManager\"+context;
     // New tab index is one past the highest TabN, e.g. Tab0 and Tab4 give Tab5.
-    var tabs=Children(parent).Where(n=>Regex.IsMatch(n,@"^Tab\d+$")).ToArray();int tab=tabs.Select(n=>int.Parse(n.Substring(3))).DefaultIfEmpty(-1).Max()+1;
+    var tabs=Children(parent).Where(n=>Regex.IsMatch(n,@"^Tab\d+$",RegexOptions.IgnoreCase)).ToArray();int tab=tabs.Select(n=>int.Parse(n.Substring(3))).DefaultIfEmpty(-1).Max()+1;
     string tabPath=upgrade?OwnedTab(j,parent):parent+@"\Tab"+tab;if(!upgrade){MarkNewKey(j,backup,tabPath);MarkNewKey(j,backup,tabPath+@"\GB0");Set(j,backup,tabPath,"RefName",Caption,RegistryValueKind.String);Set(j,backup,tabPath,"Tab Props","机械齿轮宏,0,1,-1",RegistryValueKind.String);}
     var existing=new HashSet<string>();int next=0;
     // Buttons already on the tab in any group are not added again; numbering continues after the
     // highest Btn in GB0.
-    foreach(var button in Children(tabPath)){using(var k=Registry.CurrentUser.OpenSubKey(tabPath+@"\"+button)){foreach(string n in k.GetValueNames()) if(Regex.IsMatch(n,@"^Btn\d+$")){existing.Add(Convert.ToString(k.GetValue(n)));if(button=="GB0")next=Math.Max(next,int.Parse(n.Substring(3))+1);}}}
+    foreach(var button in Children(tabPath)){using(var k=Registry.CurrentUser.OpenSubKey(tabPath+@"\"+button)){foreach(string n in k.GetValueNames()) if(Regex.IsMatch(n,@"^Btn\d+$")){existing.Add(Convert.ToString(k.GetValue(n)));if(string.Equals(button,"GB0",StringComparison.OrdinalIgnoreCase))next=Math.Max(next,int.Parse(n.Substring(3))+1);}}}
     foreach(int id in added)if(existing.Add("2,"+id))Set(j,backup,tabPath+@"\GB0","Btn"+(next++),"2,"+id,RegistryValueKind.String);
     if(!upgrade)Set(j,backup,parent,"Active Tab Index",tab.ToString(),RegistryValueKind.String);
    }
@@ -161,14 +161,14 @@ public class NativeDeploy {
  public static string Restore(string version,string rootOverride=null,string backupOverride=null){ if(rootOverride==null)CheckClosed(new[]{version});string backup=backupOverride??Backup(version),root=rootOverride??Key(version);if(!File.Exists(backup))return version+"：没有本程序的部署记录。";var j=XDocument.Load(backup);ValidateJournal(j,root);if((string)j.Root.Attribute("status")=="restored")return version+"：已经还原。";if((string)j.Root.Attribute("status")=="installed"&&ReconcileTabs(j,root))SaveJournal(j,backup);
   // A tab gets marked if it holds a button not written by this tool or changed since; Restore then
   // keeps its RefName and Tab Props so the user's buttons stay on a named tab.
-  var currentButtons=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(string tab in j.Root.Elements("newKey").Select(e=>(string)e.Attribute("path")).Where(p=>Regex.IsMatch(p,@"\\Tab\d+$"))){foreach(string group in Children(tab)){using(var k=Registry.CurrentUser.OpenSubKey(tab+"\\"+group))foreach(string n in k.GetValueNames().Where(n=>Regex.IsMatch(n,@"^Btn\d+$"))){var c=j.Root.Elements("change").SingleOrDefault(x=>(string)x.Attribute("path")==tab+"\\"+group&&(string)x.Attribute("name")==n);if(c==null||c.Element("before").Attribute("exists").Value=="true"||!Matches(tab+"\\"+group,n,c.Element("after")))currentButtons.Add(tab);}}}
+  var currentButtons=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(string tab in j.Root.Elements("newKey").Select(e=>(string)e.Attribute("path")).Where(p=>Regex.IsMatch(p,@"\\Tab\d+$",RegexOptions.IgnoreCase))){foreach(string group in Children(tab)){using(var k=Registry.CurrentUser.OpenSubKey(tab+"\\"+group))foreach(string n in k.GetValueNames().Where(n=>Regex.IsMatch(n,@"^Btn\d+$"))){var c=j.Root.Elements("change").SingleOrDefault(x=>string.Equals((string)x.Attribute("path"),tab+"\\"+group,StringComparison.OrdinalIgnoreCase)&&(string)x.Attribute("name")==n);if(c==null||c.Element("before").Attribute("exists").Value=="true"||!Matches(tab+"\\"+group,n,c.Element("after")))currentButtons.Add(tab);}}}
   // Changes are undone newest first; Active Tab Index is left alone for a relocated tab since the
   // recorded index no longer refers to it.
   int conflicts=0;foreach(var change in j.Root.Elements("change").Reverse()){var c=change;string path=(string)c.Attribute("path"),name=(string)c.Attribute("name");AssertSafe(path,root);if(name=="Active Tab Index"&&j.Root.Elements("relocation").Any(r=>(string)r.Attribute("context")==path))continue;if(currentButtons.Contains(path)&&(name=="RefName"||name=="Tab Props"))continue;var before=c.Element("before");
    // Restoring Macro Count must still cover macros added by others after deployment: the count is
    // the highest offset remaining once this tool's own folders revert, and only raises the saved
    // value.
-   if(name=="Macro Count"){int count=0;foreach(var child in Children(root+@"\User Defined Macros")){var own=root+@"\User Defined Macros\"+child;var ch=j.Root.Elements("change").SingleOrDefault(x=>(string)x.Attribute("path")==own&&(string)x.Attribute("name")=="Command Offset");string raw=Str(own,"Command Offset");if(ch!=null&&(Matches(own,"Command Offset",ch.Element("after"))||ch.Element("previous")!=null&&Matches(own,"Command Offset",ch.Element("previous"))))raw=(bool)ch.Element("before").Attribute("exists")?ch.Element("before").Value:null;int parsed;if(int.TryParse(raw,out parsed))count=Math.Max(count,parsed+1);}int saved;int.TryParse(before.Value,out saved);if(count>saved)before=Val("before",count,RegistryValueKind.DWord);}
+   if(name=="Macro Count"){int count=0;foreach(var child in Children(root+@"\User Defined Macros")){var own=root+@"\User Defined Macros\"+child;var ch=j.Root.Elements("change").SingleOrDefault(x=>string.Equals((string)x.Attribute("path"),own,StringComparison.OrdinalIgnoreCase)&&(string)x.Attribute("name")=="Command Offset");string raw=Str(own,"Command Offset");if(ch!=null&&(Matches(own,"Command Offset",ch.Element("after"))||ch.Element("previous")!=null&&Matches(own,"Command Offset",ch.Element("previous"))))raw=(bool)ch.Element("before").Attribute("exists")?ch.Element("before").Value:null;int parsed;if(int.TryParse(raw,out parsed))count=Math.Max(count,parsed+1);}int saved;int.TryParse(before.Value,out saved);if(count>saved)before=Val("before",count,RegistryValueKind.DWord);}
    if(Matches(path,name,before)){continue;}
    // A value changed by someone else since deployment is kept and counted as a conflict; Active
    // Tab Index changes are expected and not counted.
