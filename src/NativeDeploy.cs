@@ -182,7 +182,7 @@ public class NativeDeploy {
   if(args.Length>0&&args[0]=="--self-test"){SelfTest.Run();return 0;}
   // Command-line mode checks that the version exists in the registry before touching it and writes
   // the result to a file instead of showing a dialog.
-  if(args.Length>=3&&(args[0]=="--deploy"||args[0]=="--restore")){string version=args[1];if(!Versions().Contains(version))throw new Exception("未找到版本："+version);CheckClosed(new[]{version});string result=args[0]=="--deploy"?Deploy(version,args[2]):Restore(version);File.WriteAllText(args.Length>3?args[3]:Path.Combine(AppDir,"last-result.txt"),result,Encoding.UTF8);return 0;}
+  if(args.Length>=3&&(args[0]=="--deploy"||args[0]=="--restore")){string version=Versions().FirstOrDefault(v=>string.Equals(v,args[1],StringComparison.OrdinalIgnoreCase));if(version==null)throw new Exception("未找到版本："+args[1]);CheckClosed(new[]{version});string result=args[0]=="--deploy"?Deploy(version,args[2]):Restore(version);File.WriteAllText(args.Length>3?args[3]:Path.Combine(AppDir,"last-result.txt"),result,Encoding.UTF8);return 0;}
   ShowUI();return 0;}catch(Exception ex){if(args.Length>0){File.WriteAllText(Path.Combine(AppDir,"last-error.txt"),ex.ToString(),Encoding.UTF8);return 1;}MessageBox.Show(ex.Message,Caption,MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;}}
  static void ShowUI(){var m=XDocument.Load(Path.Combine(AppDir,"macros.xml"));var enabledMacros=Enabled(m);if(enabledMacros.Count==0)throw new Exception("没有启用的宏。");
   var f=new Form{Text="机械宏 · 原生按钮一键部署 / 升级",Width=760,Height=575,StartPosition=FormStartPosition.CenterScreen,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false};
