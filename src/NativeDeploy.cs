@@ -156,7 +156,7 @@ public class NativeDeploy {
    j.Root.Elements("change").Elements("previous").Remove();
    j.Root.SetAttributeValue("signature",signature);j.Root.SetAttributeValue("manifestVersion",(string)manifest.Root.Attribute("version")??"1");j.Root.SetAttributeValue("status","installed");SaveJournal(j,backup);
    return version+"："+(upgrade?"已升级为 ":"已部署 ")+added.Count+" 个原生宏按钮（零件、装配体、工程图）。";
-  }catch{Restore(version,rootOverride,backupOverride);throw;}
+  }catch(Exception ex){try{Restore(version,rootOverride,backupOverride);}catch(Exception rollback){throw new Exception(ex.Message+"\r\n"+rollback.Message,ex);}throw;}
  }
  public static string Restore(string version,string rootOverride=null,string backupOverride=null){ if(rootOverride==null)CheckClosed(new[]{version});string backup=backupOverride??Backup(version),root=rootOverride??Key(version);if(!File.Exists(backup))return version+"：没有本程序的部署记录。";var j=XDocument.Load(backup);ValidateJournal(j,root);if((string)j.Root.Attribute("status")=="restored")return version+"：已经还原。";if((string)j.Root.Attribute("status")=="installed"&&ReconcileTabs(j,root))SaveJournal(j,backup);
   // A tab gets marked if it holds a button not written by this tool or changed since; Restore then

@@ -36,7 +36,11 @@ public class DeployTests {
    Assert.StartsWith("TEST：已升级为 3 ",NativeDeploy.Deploy("TEST",folder,hive,backup));
    foreach(var c in Contexts){string gb=hive+@"\User Interface\CommandManager\"+c+@"\Tab1\GB0";Assert.Equal(new object[]{"2,33639","2,33640","2,33641"},new[]{"Btn0","Btn1","Btn2"}.Select(n=>Value(gb,n)).ToArray());}
    Assert.Equal(3,Value(hive+@"\User Defined Macros","Macro Count"));
-   NativeDeploy.Restore("TEST",hive,backup);Assert.Equal(before,Dump(hive));}
+   NativeDeploy.Restore("TEST",hive,backup);Assert.Equal(before,Dump(hive));
+   // An upgrade that fails (no offset left below 1000) after Macro Count was changed reports its own cause, not only the rollback's conflict.
+   var rack=m.Root.Elements("macro").Last();rack.SetAttributeValue("enabled","false");m.Save(manifest);NativeDeploy.Deploy("TEST",folder,hive,backup);rack.SetAttributeValue("enabled",null);m.Save(manifest);
+   using(var k=Registry.CurrentUser.CreateSubKey(hive+@"\User Defined Macros\Later User Macro"))k.SetValue("Command Offset",999);using(var k=Registry.CurrentUser.CreateSubKey(hive+@"\User Defined Macros"))k.SetValue("Macro Count",1001);
+   Assert.Contains("超出本部署器支持范围",Assert.ThrowsAny<Exception>(()=>NativeDeploy.Deploy("TEST",folder,hive,backup)).Message);}
   finally{File.WriteAllText(manifest,original);Clean(hive,folder);}}
 
  [Fact] public void MovedTabIsFoundAgainAndRestored(){string hive=TestHive(),folder=Folder("SpurGear.swp","HelicalGear.swp"),backup=Path.Combine(folder,"backup.xml"),part=hive+@"\User Interface\CommandManager\PartContext";
