@@ -7,7 +7,7 @@ public class NativeDeploy {
  public static void CheckClosed(IEnumerable<string> versions){var set=versions.Select(v=>int.Parse(v.Substring(v.Length-4))).ToList();
   // FileMajorPart plus 1992 gives the release year, e.g. major 32 gives 2024; a process whose
   // version cannot be read counts as a match and blocks every operation.
-  foreach(var p in Process.GetProcessesByName("SLDWORKS")){int version=0;try{int major=p.MainModule.FileVersionInfo.FileMajorPart;version=major+1992;}catch{}if(version==0||set.Contains(version))throw new Exception("请先保存文件并关闭 "+(version==0?"所有 SolidWorks":"SolidWorks "+version)+"，然后重新点击部署或还原。程序不会关闭您的文档。");}}
+  foreach(var p in Process.GetProcessesByName("SLDWORKS")){int version=0;try{version=p.MainModule.FileVersionInfo.FileMajorPart+1992;}catch{}if(version==0||set.Contains(version))throw new Exception("请先保存文件并关闭 "+(version==0?"所有 SolidWorks":"SolidWorks "+version)+"，然后重新点击部署或还原。程序不会关闭您的文档。");}}
  static object Read(string path,string name,out RegistryValueKind kind){kind=RegistryValueKind.String; using(var k=Registry.CurrentUser.OpenSubKey(path)) {if(k==null||!k.GetValueNames().Contains(name,StringComparer.OrdinalIgnoreCase))return null; kind=k.GetValueKind(name); return k.GetValue(name,null,RegistryValueOptions.DoNotExpandEnvironmentNames);}}
  static string Str(string path,string name){RegistryValueKind k;object v=Read(path,name,out k); return v==null?null:Convert.ToString(v);}
  static string[] Children(string path){using(var k=Registry.CurrentUser.OpenSubKey(path))return k==null?new string[0]:k.GetSubKeyNames();}
@@ -89,8 +89,7 @@ public class NativeDeploy {
   var macroRoot=root+@"\User Defined Macros";
   foreach(string context in new[]{"PartContext","AssyContext","DrwContext"}){using(var probe=Registry.CurrentUser.OpenSubKey(root+@"\User Interface\CommandManager\"+context))if(probe==null)throw new Exception(version+" 缺少 "+context+" 配置。请先在该版本打开零件、装配体和工程图，再关闭后重试。");}
   var existingMacroFolders=Children(macroRoot).Select(p=>macroRoot+@"\"+p).ToList();
-  var existingOffsetText=existingMacroFolders.Select(p=>Str(p,"Command Offset")).Where(v=>v!=null).ToList();
-  var existingOffsets=existingOffsetText.Select(int.Parse).ToList();
+  var existingOffsets=existingMacroFolders.Select(p=>Str(p,"Command Offset")).Where(v=>v!=null).Select(int.Parse).ToList();
   if(existingOffsets.Distinct().Count()!=existingOffsets.Count||existingOffsets.Any(o=>o<0||o>=1000))throw new Exception("已有宏的 Command Offset 重复或越界，已停止部署。");
   // Macro folders are named with a numeric prefix such as "03 - Macro Folder"; new folders take
   // the next number after the highest, or 1 when none exist.
@@ -164,7 +163,7 @@ public class NativeDeploy {
   var currentButtons=new HashSet<string>(StringComparer.OrdinalIgnoreCase);foreach(string tab in j.Root.Elements("newKey").Select(e=>(string)e.Attribute("path")).Where(p=>Regex.IsMatch(p,@"\\Tab\d+$",RegexOptions.IgnoreCase))){foreach(string group in Children(tab)){using(var k=Registry.CurrentUser.OpenSubKey(tab+"\\"+group))foreach(string n in k.GetValueNames().Where(n=>Regex.IsMatch(n,@"^Btn\d+$"))){var c=j.Root.Elements("change").SingleOrDefault(x=>string.Equals((string)x.Attribute("path"),tab+"\\"+group,StringComparison.OrdinalIgnoreCase)&&(string)x.Attribute("name")==n);if(c==null||c.Element("before").Attribute("exists").Value=="true"||!Matches(tab+"\\"+group,n,c.Element("after")))currentButtons.Add(tab);}}}
   // Changes are undone newest first; Active Tab Index is left alone for a relocated tab since the
   // recorded index no longer refers to it.
-  int conflicts=0;foreach(var change in j.Root.Elements("change").Reverse()){var c=change;string path=(string)c.Attribute("path"),name=(string)c.Attribute("name");AssertSafe(path,root);if(name=="Active Tab Index"&&j.Root.Elements("relocation").Any(r=>(string)r.Attribute("context")==path))continue;if(currentButtons.Contains(path)&&(name=="RefName"||name=="Tab Props"))continue;var before=c.Element("before");
+  int conflicts=0;foreach(var change in j.Root.Elements("change").Reverse()){string path=(string)change.Attribute("path"),name=(string)change.Attribute("name");AssertSafe(path,root);if(name=="Active Tab Index"&&j.Root.Elements("relocation").Any(r=>(string)r.Attribute("context")==path))continue;if(currentButtons.Contains(path)&&(name=="RefName"||name=="Tab Props"))continue;var before=change.Element("before");
    // Restoring Macro Count must still cover macros added by others after deployment: the count is
    // the highest offset remaining once this tool's own folders revert, and only raises the saved
    // value.
@@ -172,10 +171,10 @@ public class NativeDeploy {
    if(Matches(path,name,before)){continue;}
    // A value changed by someone else since deployment is kept and counted as a conflict; Active
    // Tab Index changes are expected and not counted.
-   if(!Matches(path,name,c.Element("after"))&&(c.Element("previous")==null||!Matches(path,name,c.Element("previous")))) {if(name!="Active Tab Index")conflicts++;continue;} WriteRaw(path,name,before);}
+   if(!Matches(path,name,change.Element("after"))&&(change.Element("previous")==null||!Matches(path,name,change.Element("previous")))) {if(name!="Active Tab Index")conflicts++;continue;} WriteRaw(path,name,before);}
   // Created keys are removed newest first, children before parents, and only when empty, so keys
   // the user filled in are kept.
-  foreach(var nk in j.Root.Elements("newKey").Reverse()){var c=nk;string path=(string)c.Attribute("path");AssertSafe(path,root);using(var k=Registry.CurrentUser.OpenSubKey(path)){if(k==null||k.SubKeyCount>0||k.ValueCount>0)continue;}Registry.CurrentUser.DeleteSubKey(path,false);}
+  foreach(var nk in j.Root.Elements("newKey").Reverse()){string path=(string)nk.Attribute("path");AssertSafe(path,root);using(var k=Registry.CurrentUser.OpenSubKey(path)){if(k==null||k.SubKeyCount>0||k.ValueCount>0)continue;}Registry.CurrentUser.DeleteSubKey(path,false);}
   j.Root.SetAttributeValue("status",conflicts==0?"restored":"conflict");SaveJournal(j,backup);
   if(conflicts>0)throw new Exception(version+"：已还原未冲突项；"+conflicts+" 项在部署后发生变化，已保留。备份："+backup);return version+"：本次部署已还原，原有宏与选项卡保留。";}
  [STAThread]public static int Main(string[] args){Application.EnableVisualStyles();try{
