@@ -93,7 +93,7 @@ public class NativeDeploy {
   if(existingOffsets.Distinct().Count()!=existingOffsets.Count||existingOffsets.Any(o=>o<0||o>=1000))throw new Exception("已有宏的 Command Offset 重复或越界，已停止部署。");
   // Macro folders are named with a numeric prefix such as "03 - Macro Folder"; new folders take
   // the next number after the highest, or 1 when none exist.
-  int nextIndex=Children(macroRoot).Select(p=>System.Text.RegularExpressions.Regex.Match(p,@"^\d+")).Where(m=>m.Success).Select(m=>int.Parse(m.Value)).DefaultIfEmpty(0).Max();
+  int nextIndex=Children(macroRoot).Select(p=>Regex.Match(p,@"^\d+")).Where(m=>m.Success).Select(m=>int.Parse(m.Value)).DefaultIfEmpty(0).Max();
   // An existing journal not yet restored means an earlier deployment is live; only an "installed"
   // journal for the same folder may be upgraded, anything else (pending, conflict, other folder)
   // stops so the original before-values are never overwritten.
@@ -112,7 +112,7 @@ public class NativeDeploy {
    foreach(var source in old.Root.Elements("change").Where(e=>(string)e.Attribute("name")=="Source Path")){string p=(string)source.Attribute("path");if(!macros.Any(m=>string.Equals(Path.Combine(folder,(string)m.Attribute("file")),Str(p,"Source Path"),StringComparison.OrdinalIgnoreCase)&&(string)m.Attribute("module")==Str(p,"Project")&&(string)m.Attribute("method")==Str(p,"MacroMethod")))throw new Exception("新清单改变了原部署宏入口，已停止升级。");}
    // An unchanged manifest signature means nothing to add; the journal is only rewritten when a
    // tab relocation was recorded, so a no-op redeploy leaves the backup file untouched.
-   if((string)old.Root.Attribute("signature")==signature){if(reconciled)SaveJournal(old,backup);return version+"："+"已经部署 "+macros.Count+" 个按钮，无重复添加。";}upgrade=true;}}
+   if((string)old.Root.Attribute("signature")==signature){if(reconciled)SaveJournal(old,backup);return version+"：已经部署 "+macros.Count+" 个按钮，无重复添加。";}upgrade=true;}}
   var j=upgrade?old:new XDocument(new XElement("deployment",new XAttribute("version",version),new XAttribute("root",root),new XAttribute("folder",folder),new XAttribute("created",DateTime.Now.ToString("o"))));
   // Status is saved as "pending" before any registry write, so a crash mid-deploy leaves a journal
   // that blocks later upgrades and can still be restored.
